@@ -1,0 +1,10 @@
+using System;
+
+namespace procesalincevacaciones
+{
+    class Control_cierre
+    {
+        public int id { get; set; }
+        public DateTime fechacierre { get; set; }
+    }
+}
