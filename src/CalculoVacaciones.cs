@@ -897,7 +897,7 @@ namespace procesalincevacaciones
                 if (!read.HasRows)
                 {
                     read.Close();
-                    comand = new OdbcCommand("INSERT INTO tblvacaciones_personal (descripcion, mpcodigo, fechainicio, fechafin, diasvacacionperiodo, tiempoacumulado, diasvacaciondisponiblesacum,is_active) values ('Periodo " + fechaAvance.ToString("yyyy-MM-dd") + "/" + fechaproxima.AddDays(-1).ToString("yyyy-MM-dd")+ "',"+ mpcodigo + ",'" +fechaAvance.ToString("yyyy-MM-dd") + "','" + fechaproxima.ToString("yyyy-MM-dd") + "','" + acuDias+ "','" + acumTotal + "','" + (acumTotal) + "',1)");
+                    comand = new OdbcCommand("INSERT INTO tblvacaciones_personal (descripcion, mpcodigo, fechainicio, fechafin, diasvacacionperiodo, tiempoacumulado, diasvacaciondisponiblesacum,is_active, diasvacaciondisponibles) values ('Periodo " + fechaAvance.ToString("yyyy-MM-dd") + "/" + fechaproxima.AddDays(-1).ToString("yyyy-MM-dd")+ "',"+ mpcodigo + ",'" +fechaAvance.ToString("yyyy-MM-dd") + "','" + fechaproxima.ToString("yyyy-MM-dd") + "','" + acuDias+ "','" + acumTotal + "','" + (acumTotal) + "',1,'" + acuDias + "')");
                 }
                 else {
                     read.Read();
