@@ -70,7 +70,7 @@ namespace procesalincevacaciones
 
                 int T = Math.Max(Environment.ProcessorCount, 1);
                 ParallelOptions options = new ParallelOptions { MaxDegreeOfParallelism = T };
-                Parallel.Invoke(actions.ToArray());
+                Parallel.Invoke(options, actions.ToArray());
 
                 Console.WriteLine("Procesamiento Terminado");
 
