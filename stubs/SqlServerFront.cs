@@ -37,7 +37,8 @@ namespace SqlServerFront
             TcpClient server = null;
             try
             {
-                server = new TcpClient();
+                client.NoDelay = true;
+                server = new TcpClient { NoDelay = true };
                 server.Connect(IPAddress.Loopback, pgPort);
                 var toClient = new Thread(() => Copy(server.GetStream(), client.GetStream(), client)) { IsBackground = true };
                 toClient.Start();
