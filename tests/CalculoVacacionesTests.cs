@@ -71,8 +71,8 @@ namespace procesalincevacaciones.Tests
                 // charged from 2 in a window, at their actual time; short hours from 2 hours.
                 DateTime start = new DateTime(Lince.Today.Year, Lince.Today.Month, 1).AddMonths(-3);
                 string window = $"{start:yyyy-MM-dd} {start.AddMonths(1):yyyy-MM-dd}";
-                db.Parameters("fechainicio = ?, fechafin = ?, cargaatrasos = true, numeroatrasos = 2, tiempominimoatrasos = '00:05', cargatiempoincompleto = true, tiempominimoincompleto = '02:00', cargafaltas = true",
-                    start, start.AddMonths(6));
+                db.Parameters("fechainicio = ?, fechafin = ?, cargaatrasos = ?, numeroatrasos = ?, tiempominimoatrasos = cast(? as time), cargatiempoincompleto = ?, tiempominimoincompleto = cast(? as time), cargafaltas = ?",
+                    start, start.AddMonths(6), true, 2, "00:05", true, "02:00", true);
                 int id = db.Employee(start.AddYears(-2));
                 void Day(string table, int day, string late, int absent, string shortBy) =>
                     db.Exec("INSERT INTO " + table + " (mpcodigo, fecha, hayatraso, sejustificaatraso, tiempoatraso, esfalta, tienenovedad, horasfalta) VALUES (?, ?, ?, 0, cast(? as time), ?, ?, cast(? as time))",
@@ -95,7 +95,7 @@ namespace procesalincevacaciones.Tests
                 int approved = (int)db.Deductions(id).Single(r => (string)r["tipodescuento"] == "Faltas")["id"];
                 db.Exec("UPDATE tblvacaciones_descuentos SET autorizado = 1 WHERE id = ?", approved);
                 db.Closing(start.AddMonths(1));
-                db.Parameters("tiempoatrasos = '01:00'");
+                db.Parameters("tiempoatrasos = cast(? as time)", "01:00");
                 Day("tblhisresumen", 11, "00:00", 1, "00:00");
 
                 new CalculoVacaciones(id);
@@ -112,8 +112,8 @@ namespace procesalincevacaciones.Tests
         {
             using (var db = new Lince())
             {
-                db.WorkCode("cargafinsemana = true, descuentoproporcional = true");
-                db.Parameters("diasadicionalesindividuales = true");
+                db.WorkCode("cargafinsemana = ?, descuentoproporcional = ?", true, true);
+                db.Parameters("diasadicionalesindividuales = ?", true);
                 db.Closing(Lince.Today.AddMonths(-6));
                 int id = db.Employee(Lince.Today.AddYears(-2));
                 DateTime monday = Monday(Lince.Today.AddDays(-42));
@@ -136,7 +136,7 @@ namespace procesalincevacaciones.Tests
         {
             using (var db = new Lince())
             {
-                db.WorkCode("cargafinsemana = true");
+                db.WorkCode("cargafinsemana = ?", true);
                 db.Parameters("horaslaborablesdiaria = ?", 7);
                 DateTime monday = Monday(Lince.Today.AddDays(-21));
                 int withContract = db.Employee(Lince.Today.AddYears(-2));
@@ -162,7 +162,7 @@ namespace procesalincevacaciones.Tests
         {
             using (var db = new Lince())
             {
-                db.WorkCode("cargafinsemana = true");
+                db.WorkCode("cargafinsemana = ?", true);
                 int id = db.Employee(Lince.Today.AddYears(-5).AddMonths(-6));
                 DateTime monday = Monday(Lince.Today.AddDays(-21));
                 db.Deduction(id, "Solicitud", monday, monday.AddDays(4), "08:00", "17:00", 0);
