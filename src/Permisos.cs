@@ -115,8 +115,8 @@ namespace procesalincevacaciones
                      */
                     var cantDiasSabDom = SabadoDomingo(fechainicial, fechafinal);
                     tiempodescuentod -= cantDiasSabDom * horasLaborablesDiarias;
-                    if (codtra.cargaferiados == false && diasferiado < 0)
-                        tiempodescuentod -= diasferiado;
+                    if (codtra.cargaferiados == false && diasferiado > 0)
+                        tiempodescuentod -= diasferiado * horasLaborablesDiarias;
 
                     Decimal tiempoFinSemana = 0;
                     if (esfinsemana)
@@ -143,7 +143,7 @@ namespace procesalincevacaciones
                         if (!codtra.descuentoproporcional)
                             tiempoferiado = horasLaborablesDiarias * diasferiado;
                         else
-                            tiempoferiado = diasferiado * 8 / 22;
+                            tiempoferiado = (Decimal)diasferiado * 8 / 22;
                     }
 
                     tiempodescuentod += tiempoferiado;
@@ -210,13 +210,17 @@ namespace procesalincevacaciones
             {
                 DateTime fechaantes = fechainicial;
                 DateTime fechadespues = fechafinal;
+                // A side stops at its first day without a holiday, so only contiguous ones count.
+                bool sigueantes = true, siguedespues = true;
                 while (true)
                 {
                     fechaantes = fechaantes.AddDays(-1);
                     fechadespues = fechadespues.AddDays(1);
 
-                    var feriadoantes = listadoFeriados.Where(x => x.fecha == fechaantes).FirstOrDefault();
-                    var feriadodespues = listadoFeriados.Where(x => x.fecha == fechadespues).FirstOrDefault();
+                    var feriadoantes = sigueantes ? listadoFeriados.Where(x => x.fecha == fechaantes).FirstOrDefault() : null;
+                    var feriadodespues = siguedespues ? listadoFeriados.Where(x => x.fecha == fechadespues).FirstOrDefault() : null;
+                    sigueantes = feriadoantes != null;
+                    siguedespues = feriadodespues != null;
 
                     if(feriadoantes != null)
                     {

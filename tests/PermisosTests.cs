@@ -13,22 +13,26 @@ namespace procesalincevacaciones.Tests
         [Theory]
         // A one-day request is capped at the daily hours; a multi-day one shorter than a working
         // day counts its hours each day but the last, and the last from the start of work.
-        [InlineData("Solicitud Inicial", 1, 1, "07:00", "18:00", false, false, false, 0, 0, 8)]
-        [InlineData("Solicitud Inicial", 1, 3, "13:00", "17:00", false, false, false, 0, 0, 17)]
+        [InlineData("Solicitud Inicial", 1, 1, "07:00", "18:00", false, false, false, false, 0, 0, 8)]
+        [InlineData("Solicitud Inicial", 1, 3, "13:00", "17:00", false, false, false, false, 0, 0, 17)]
         // Monday to Friday charges the weekend: two days, or 8/22 of the time when proportional.
-        [InlineData("Solicitud", 0, 4, "08:00", "17:00", false, true, false, 0, 0, 56)]
-        [InlineData("Solicitud", 0, 4, "08:00", "17:00", false, true, true, 0, 0, 54.545)]
+        [InlineData("Solicitud", 0, 4, "08:00", "17:00", false, false, true, false, 0, 0, 56)]
+        [InlineData("Solicitud", 0, 4, "08:00", "17:00", false, false, true, true, 0, 0, 54.545)]
         // Friday to Monday: the weekend days are taken out, and charged back with cargafinsemana.
-        [InlineData("Solicitud", 4, 7, "08:00", "17:00", false, false, false, 0, 0, 16)]
-        [InlineData("Solicitud", 4, 7, "08:00", "17:00", true, false, false, 0, 0, 32)]
-        // Holidays add their days; under one day the request gets a bonus of 1/22 of its time.
-        [InlineData("Solicitud", 1, 2, "08:00", "17:00", false, false, false, 2, 0, 32)]
-        [InlineData("Solicitud", 1, 1, "08:00", "12:00", false, false, false, 0, 0, 4.182)]
+        [InlineData("Solicitud", 4, 7, "08:00", "17:00", false, false, false, false, 0, 0, 16)]
+        [InlineData("Solicitud", 4, 7, "08:00", "17:00", true, false, false, false, 0, 0, 32)]
+        // Contiguous holidays add their days, or 8/22 of an hour each when proportional; without
+        // cargaferiados the holidays inside the request are taken out.
+        [InlineData("Solicitud", 1, 2, "08:00", "17:00", false, true, false, false, 2, 0, 32)]
+        [InlineData("Solicitud", 1, 2, "08:00", "17:00", false, true, false, true, 1, 0, 22.182)]
+        [InlineData("Solicitud", 0, 4, "08:00", "17:00", false, false, false, false, 1, 0, 32)]
+        // Under one day the request gets a bonus of 1/22 of its time.
+        [InlineData("Solicitud", 1, 1, "08:00", "12:00", false, false, false, false, 0, 0, 4.182)]
         // Other types keep their time, with a bonus of 8/22 unless proportional.
-        [InlineData("Atrasos", 1, 1, "00:00", "00:00", false, false, false, 0, 2.2, 3)]
-        [InlineData("Atrasos", 1, 1, "00:00", "00:00", false, false, true, 0, 2.2, 2.2)]
+        [InlineData("Atrasos", 1, 1, "00:00", "00:00", false, false, false, false, 0, 2.2, 3)]
+        [InlineData("Atrasos", 1, 1, "00:00", "00:00", false, false, false, true, 0, 2.2, 2.2)]
         public void CalcularTiempo(string type, int fromDay, int toDay, string fromHour, string toHour,
-            bool cargafinsemana, bool weekend, bool proportional, int holidays, double hours, double expected)
+            bool cargafinsemana, bool cargaferiados, bool weekend, bool proportional, int holidays, double hours, double expected)
         {
             var permiso = new Permisos
             {
@@ -38,13 +42,13 @@ namespace procesalincevacaciones.Tests
                 horainicial = TimeSpan.Parse(fromHour),
                 horafinal = TimeSpan.Parse(toHour),
                 esfinsemana = weekend,
-                esferiado = holidays > 0,
+                esferiado = cargaferiados && holidays > 0,
                 diasferiado = holidays,
                 tiempodescuentod = (decimal)hours,
                 horasLaborablesDiarias = 8
             };
 
-            permiso.calcularTiempo(new tblvacaciones_codigotrabajo { cargafinsemana = cargafinsemana, descuentoproporcional = proportional });
+            permiso.calcularTiempo(new tblvacaciones_codigotrabajo { cargafinsemana = cargafinsemana, cargaferiados = cargaferiados, descuentoproporcional = proportional });
 
             Assert.Equal(expected, (double)permiso.tiempodescuentod, 3);
             Assert.Equal(permiso.tiempodescuentod / 8, permiso.tiempoPermisodias);
