@@ -274,19 +274,19 @@ namespace procesalincevacaciones
                     read.Close();
 
                     // Windows run from fechaActual to maximoFecha inclusive, and each next one
-                    // starts the day after. For example, Semanal from Jan 1 gives Jan 1–Jan 8,
-                    // then Jan 9–Jan 15. An unknown period string falls back to one-day windows.
+                    // starts the day after. For example, Semanal from Jan 1 gives Jan 1–Jan 7,
+                    // then Jan 8–Jan 14. An unknown period string falls back to one-day windows.
                     DateTime fechaActual = item.fechainicio;
                     DateTime maximoFecha = item.fechainicio;
                     while (fechaActual <= item.fechafin)
                     {
                         switch (item.periodoatrasos)
                         {
-                            case "Semanal": maximoFecha = maximoFecha.AddDays(7); break;
-                            case "Mensual": maximoFecha = maximoFecha.AddMonths(1); break;
-                            case "Trimestral": maximoFecha = maximoFecha.AddMonths(3); break;
-                            case "Semestral": maximoFecha = maximoFecha.AddMonths(6); break;
-                            default: maximoFecha = maximoFecha.AddDays(1); break;
+                            case "Semanal": maximoFecha = fechaActual.AddDays(6); break;
+                            case "Mensual": maximoFecha = fechaActual.AddMonths(1).AddDays(-1); break;
+                            case "Trimestral": maximoFecha = fechaActual.AddMonths(3).AddDays(-1); break;
+                            case "Semestral": maximoFecha = fechaActual.AddMonths(6).AddDays(-1); break;
+                            default: maximoFecha = fechaActual; break;
                         }
 
                         var temp = atrasos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
@@ -366,11 +366,11 @@ namespace procesalincevacaciones
                     {
                         switch (item.periodoatrasos)
                         {
-                            case "Semanal": maximoFecha = maximoFecha.AddDays(7); break;
-                            case "Mensual": maximoFecha = maximoFecha.AddMonths(1); break;
-                            case "Trimestral": maximoFecha = maximoFecha.AddMonths(3); break;
-                            case "Semestral": maximoFecha = maximoFecha.AddMonths(6); break;
-                            default: maximoFecha = maximoFecha.AddDays(1); break;
+                            case "Semanal": maximoFecha = fechaActual.AddDays(6); break;
+                            case "Mensual": maximoFecha = fechaActual.AddMonths(1).AddDays(-1); break;
+                            case "Trimestral": maximoFecha = fechaActual.AddMonths(3).AddDays(-1); break;
+                            case "Semestral": maximoFecha = fechaActual.AddMonths(6).AddDays(-1); break;
+                            default: maximoFecha = fechaActual; break;
                         }
 
                         var temp = atrasos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
@@ -612,11 +612,11 @@ namespace procesalincevacaciones
                     {
                         switch (item.periodotiempoincompleto)
                         {
-                            case "Semanal": maximoFecha = maximoFecha.AddDays(7); break;
-                            case "Mensual": maximoFecha = maximoFecha.AddMonths(1); break;
-                            case "Trimestral": maximoFecha = maximoFecha.AddMonths(3); break;
-                            case "Semestral": maximoFecha = maximoFecha.AddMonths(6); break;
-                            default: maximoFecha = maximoFecha.AddDays(1); break;
+                            case "Semanal": maximoFecha = fechaActual.AddDays(6); break;
+                            case "Mensual": maximoFecha = fechaActual.AddMonths(1).AddDays(-1); break;
+                            case "Trimestral": maximoFecha = fechaActual.AddMonths(3).AddDays(-1); break;
+                            case "Semestral": maximoFecha = fechaActual.AddMonths(6).AddDays(-1); break;
+                            default: maximoFecha = fechaActual; break;
                         }
                         var temp = atrasos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
 
@@ -689,11 +689,11 @@ namespace procesalincevacaciones
                     {
                         switch (item.periodotiempoincompleto)
                         {
-                            case "Semanal": maximoFecha = maximoFecha.AddDays(7); break;
-                            case "Mensual": maximoFecha = maximoFecha.AddMonths(1); break;
-                            case "Trimestral": maximoFecha = maximoFecha.AddMonths(3); break;
-                            case "Semestral": maximoFecha = maximoFecha.AddMonths(6); break;
-                            default: maximoFecha = maximoFecha.AddDays(1); break;
+                            case "Semanal": maximoFecha = fechaActual.AddDays(6); break;
+                            case "Mensual": maximoFecha = fechaActual.AddMonths(1).AddDays(-1); break;
+                            case "Trimestral": maximoFecha = fechaActual.AddMonths(3).AddDays(-1); break;
+                            case "Semestral": maximoFecha = fechaActual.AddMonths(6).AddDays(-1); break;
+                            default: maximoFecha = fechaActual; break;
                         }
                         var temp = atrasos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
 

@@ -70,7 +70,7 @@ namespace procesalincevacaciones.Tests
                 // Monthly windows from the range start; late arrivals of 5 minutes or more are
                 // charged from 2 in a window, at their actual time; short hours from 2 hours.
                 DateTime start = new DateTime(Lince.Today.Year, Lince.Today.Month, 1).AddMonths(-3);
-                string window = $"{start:yyyy-MM-dd} {start.AddMonths(1):yyyy-MM-dd}";
+                string window = $"{start:yyyy-MM-dd} {start.AddMonths(1).AddDays(-1):yyyy-MM-dd}";
                 db.Parameters("fechainicio = ?, fechafin = ?, cargaatrasos = ?, numeroatrasos = ?, tiempominimoatrasos = cast(? as time), cargatiempoincompleto = ?, tiempominimoincompleto = cast(? as time), cargafaltas = ?",
                     start, start.AddMonths(6), true, 2, "00:05", true, "02:00", true);
                 int id = db.Employee(start.AddYears(-2));
