@@ -160,57 +160,66 @@ namespace procesalincevacaciones
             conn1.ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["procesalince.Properties.Settings.linceConnectionString"].ConnectionString;
             conn1.Open();
 
-            odbcCommand.Connection = conn;
-            // An unknown id leaves fechaingreso at DateTime.MinValue and regimen null. The steps
-            // below still run with those values.
-            odbcCommand.CommandText = "SELECT * FROM tblpersonal WHERE id=" + this.mpcodigo;
-            OdbcDataReader read = odbcCommand.ExecuteReader();
-            if (read.HasRows)
-                while (read.Read())
-                {
-                    this.fechaingreso = DateTime.Parse(read["fechaingreso"].ToString());
-                    this.lucodigo = int.Parse(read["lucodigo"].ToString());
-                    this.regimen = read["regimen"].ToString();
-                    Console.WriteLine(read["apellidos"]?.ToString() + " " + read["nombres"]?.ToString());
-                }
-            else {
-                Console.WriteLine("Empleado no encontrado");
-            }
-            read.Close();
-            // The order matters. init loads the parameters every step needs. salidas rejects
-            // invalid hire dates. periodos writes tblvacaciones_personal before those rows are
-            // read back into ListadoPeriodos just below.
-            init();
-            salidas();
-            periodos();
-
-
-            odbcCommand = new OdbcCommand("SELECT * FROM tblvacaciones_personal WHERE mpcodigo=" + this.mpcodigo);
-            odbcCommand.Connection = conn;
-            read = odbcCommand.ExecuteReader();
-            while (read.Read())
-            {
-                ListadoPeriodos.Add(new Periodo(read));
-            }
-            read.Close();
-
-            // adicionales inserts approved rows before descuentos reads approved rows, so its
-            // results are charged in the same run. calculo needs ListadoPermisos from descuentos.
             try
             {
-                atrasos();
-                tiempoIncompleto();
-                faltas();
-                adicionales();
-                descuentos();
-                calculo();
+                odbcCommand.Connection = conn;
+                // An unknown id leaves fechaingreso at DateTime.MinValue and regimen null. The steps
+                // below still run with those values.
+                odbcCommand.CommandText = "SELECT * FROM tblpersonal WHERE id=" + this.mpcodigo;
+                OdbcDataReader read = odbcCommand.ExecuteReader();
+                if (read.HasRows)
+                    while (read.Read())
+                    {
+                        this.fechaingreso = DateTime.Parse(read["fechaingreso"].ToString());
+                        this.lucodigo = int.Parse(read["lucodigo"].ToString());
+                        this.regimen = read["regimen"].ToString();
+                        Console.WriteLine(read["apellidos"]?.ToString() + " " + read["nombres"]?.ToString());
+                    }
+                else {
+                    Console.WriteLine("Empleado no encontrado");
+                }
+                read.Close();
+                // The order matters. init loads the parameters every step needs. salidas rejects
+                // invalid hire dates. periodos writes tblvacaciones_personal before those rows are
+                // read back into ListadoPeriodos just below.
+                init();
+                salidas();
+                periodos();
+
+
+                odbcCommand = new OdbcCommand("SELECT * FROM tblvacaciones_personal WHERE mpcodigo=" + this.mpcodigo);
+                odbcCommand.Connection = conn;
+                read = odbcCommand.ExecuteReader();
+                while (read.Read())
+                {
+                    ListadoPeriodos.Add(new Periodo(read));
+                }
+                read.Close();
+
+                // adicionales inserts approved rows before descuentos reads approved rows, so its
+                // results are charged in the same run. calculo needs ListadoPermisos from descuentos.
+                try
+                {
+                    atrasos();
+                    tiempoIncompleto();
+                    faltas();
+                    adicionales();
+                    descuentos();
+                    calculo();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.StackTrace);
+                    // Only the message is carried forward. The stack trace is written to the console
+                    // just above.
+                    throw new Exception(ex.Message);
+                }
             }
-            catch (Exception ex)
+            finally
             {
-                Console.WriteLine(ex.StackTrace);
-                // Only the message is carried forward. The stack trace is written to the console
-                // just above.
-                throw new Exception(ex.Message);
+                // Both connections are closed however the calculation ends.
+                conn.Close();
+                conn1.Close();
             }
         }
 
@@ -767,6 +776,7 @@ namespace procesalincevacaciones
                 comand.Connection = conn1;
                 comand.ExecuteNonQuery();
             }
+            read.Close();
         }
 
         /// <summary>
@@ -934,8 +944,8 @@ namespace procesalincevacaciones
                 var codigotrabajo = ListadoCodigoTrabajo.Where(x => x.fechainicio <= DateTime.Now && x.fechafin >= DateTime.Now).FirstOrDefault();
                 // Periods are ordered newest first. Those after the newest periodocaducavacaciones
                 // lose their remaining days. For example, with 4 periods and a value of 2, the two
-                // oldest expire.
-                if (listperio2.Count > codigotrabajo.periodocaducavacaciones)
+                // oldest expire. Without a work code covering today, nothing expires.
+                if (codigotrabajo != null && listperio2.Count > codigotrabajo.periodocaducavacaciones)
                 {
                     var listperio1 = listperio2.Skip(codigotrabajo.periodocaducavacaciones).ToList();
                     foreach (var item in listperio1)
@@ -965,6 +975,14 @@ namespace procesalincevacaciones
                         command.ExecuteNonQuery();
                     }
                 }
+
+                // The employee's balance is what the periods still have available, as the leave
+                // loop below writes it.
+                command = new OdbcCommand("UPDATE tblpersonal set numdiasvac=? where id=?");
+                command.Connection = conn;
+                command.Parameters.AddWithValue("@numdiasvac", listperio2.Sum(x => x.diasvacaciondisponibles));
+                command.Parameters.AddWithValue("@id", mpcodigo);
+                command.ExecuteNonQuery();
             }
             // Requests are applied oldest first. Each one consumes days from the oldest eligible
             // period onward, and later periods are included so they get their balances recomputed.
@@ -972,7 +990,8 @@ namespace procesalincevacaciones
             foreach (var permiso in lista)
             {
                 decimal temp = permiso.tiempoPermisodias;
-                var listaordena = ubicapermiso(permiso, permiso.fechainicial, permiso.fechafinal).OrderBy(x => x.fechainicio).ToList();
+                // A request that no single work code covers has no eligible periods of its own.
+                var listaordena = (ubicapermiso(permiso, permiso.fechainicial, permiso.fechafinal) ?? new List<Periodo>()).OrderBy(x => x.fechainicio).ToList();
                 listaordena.AddRange(ListadoPeriodos.Where(x => x.fechainicio > permiso.fechainicial).ToList());
                 decimal dd = 0;
                 foreach (var item in listaordena.OrderBy(x => x.fechainicio).ToList())

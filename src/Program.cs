@@ -76,6 +76,7 @@ namespace procesalincevacaciones
 
             }
             #endregion
+            conn.Close();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace procesalincevacaciones.Tests
@@ -13,6 +14,13 @@ namespace procesalincevacaciones.Tests
 
         static IEnumerable<decimal> Column(IEnumerable<Dictionary<string, object>> rows, string name) =>
             rows.Select(r => Convert.ToDecimal(r[name]));
+
+        static decimal Balance(Lince db, int employee) =>
+            Convert.ToDecimal(db.Scalar("SELECT numdiasvac FROM tblpersonal WHERE id = ?", employee));
+
+        /// <summary>Whether all the connections opened after a clock reading are closed, closing
+        /// ones given up to two seconds to go.</summary>
+        static bool AllClosedSince(Lince db, string clock) => SpinWait.SpinUntil(() => db.ConnectionsOpenedAfter(clock) == 0, 2000);
 
         static string[] Summary(IEnumerable<Dictionary<string, object>> deductions) =>
             deductions.Select(r => $"{r["tipodescuento"]} {r["fechainicial"]:yyyy-MM-dd} {r["fechafinal"]:yyyy-MM-dd} {r["tiempodescuentod"]:0.###}").ToArray();
@@ -54,11 +62,13 @@ namespace procesalincevacaciones.Tests
                 DateTime hired = Lince.Today.AddYears(-2);
                 int id = db.Employee(hired);
                 db.Exec("INSERT INTO tblpersonalsalidas (mpcodigo, fechaentrada, fechasalida) VALUES (?, ?, ?)", id, hired.AddYears(-1), hired);
+                string clock = db.Clock();
 
                 var error = Assert.Throws<Exception>(() => new CalculoVacaciones(id));
 
                 Assert.StartsWith("Fecha de ingreso se encuentra dentro", error.Message);
                 Assert.Empty(db.Periods(id));
+                Assert.True(AllClosedSince(db, clock));
             }
         }
 
@@ -175,7 +185,55 @@ namespace procesalincevacaciones.Tests
                 Assert.Equal(new decimal[] { 15, 15, 15, 0, 0, 0 }, Column(periods, "diasvacacioncaducadas"));
                 Assert.Equal(new decimal[] { 0, 0, 0, 7, 0, 0 }, Column(periods, "diasvacacionsolicitados"));
                 Assert.Equal(new decimal[] { 0, 0, 0, 8, 15, current }, Column(periods, "diasvacaciondisponibles"));
-                Assert.Equal(23 + current, Convert.ToDecimal(db.Scalar("SELECT numdiasvac FROM tblpersonal WHERE id = ?", id)));
+                Assert.Equal(23 + current, Balance(db, id));
+            }
+        }
+
+        [Fact]
+        public void WithoutLeaveOlderPeriodsExpireAndTheBalanceIsWrittenEvenWithNoWorkCodeToday()
+        {
+            using (var db = new Lince())
+            {
+                int id = db.Employee(Lince.Today.AddYears(-5).AddMonths(-6));
+                string clock = db.Clock();
+
+                new CalculoVacaciones(id);
+
+                var periods = db.Periods(id);
+                decimal current = Column(periods, "diasvacacionperiodo").Last();
+                Assert.Equal(new decimal[] { 15, 15, 15, 0, 0, 0 }, Column(periods, "diasvacacioncaducadas"));
+                Assert.Equal(30 + current, Balance(db, id));
+                Assert.True(AllClosedSince(db, clock));
+
+                // The work code ended a year ago: the last period earns nothing, and with no code
+                // for today nothing expires.
+                db.WorkCode("fechafin = ?", Lince.Today.AddYears(-1));
+
+                new CalculoVacaciones(id);
+
+                Assert.Equal(new decimal[] { 15, 15, 15, 15, 15, 0 }, Column(db.Periods(id), "diasvacaciondisponibles"));
+                Assert.Equal(75, Balance(db, id));
+            }
+        }
+
+        [Fact]
+        public void ARequestThatNoSingleWorkCodeCoversIsTakenFromTheLaterPeriods()
+        {
+            using (var db = new Lince())
+            {
+                DateTime hired = Lince.Today.AddYears(-2).AddMonths(-6);
+                DateTime monday = Monday(hired.AddMonths(3));
+                db.WorkCode("fechafin = ?", monday.AddDays(2));
+                db.Exec("INSERT INTO tblvacaciones_codigotrabajo (descripcion, numdiasvacacionperiodo, numdiasadicionalesanio, minimoaniosadicionales, maximoaniosadicionales, cargafinsemana, cargaferiados, descuentoproporcional, periodocaducavacaciones, fechainicio, fechafin, regimen) VALUES (?, 15, 0, 5, 30, false, false, false, 3, ?, ?, ?)",
+                    db.Regimen, monday.AddDays(3), new DateTime(2099, 12, 31), db.Regimen);
+                int id = db.Employee(hired);
+                db.Deduction(id, "Solicitud", monday, monday.AddDays(4), "08:00", "17:00", 0);
+
+                new CalculoVacaciones(id);
+
+                var periods = db.Periods(id);
+                Assert.Equal(new decimal[] { 0, 5, 0 }, Column(periods, "diasvacacionsolicitados"));
+                Assert.Equal(10 + Column(periods, "diasvacacionperiodo").Last(), Balance(db, id));
             }
         }
     }

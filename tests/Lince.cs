@@ -62,6 +62,13 @@ namespace procesalincevacaciones.Tests
         public List<Dictionary<string, object>> Deductions(int employee) =>
             Rows("SELECT * FROM tblvacaciones_descuentos WHERE mpcodigo = ? ORDER BY tipodescuento, fechainicial, id", employee);
 
+        /// <summary>The server's clock, as text, to count the connections opened after it.</summary>
+        public string Clock() => (string)Scalar("SELECT cast(clock_timestamp() as varchar)");
+
+        /// <summary>The connections to lince opened after a clock reading and still open.</summary>
+        public int ConnectionsOpenedAfter(string clock) =>
+            Convert.ToInt32(Scalar("SELECT count(*) FROM pg_stat_activity WHERE datname = 'lince' AND backend_type = 'client backend' AND backend_start > cast(? as timestamptz)", clock));
+
         public int Exec(string sql, params object[] values)
         {
             using (var cmd = Command(sql, values))
