@@ -24,7 +24,7 @@ namespace procesalincevacaciones
             }
 
             #region ARGUMENTOS
-            if (args.Length == 0 | args.Length < 2)
+            if (args.Length < 2)
             {
                 Console.WriteLine("Ingrese los parámetros de procesamiento, o no están todos");
                 Console.WriteLine("Uso: procesalince <string> <string> <string>");
@@ -36,18 +36,18 @@ namespace procesalincevacaciones
                 //obtiene el listado de los que son parte del regimen actual
                 var comando = new OdbcCommand();
                 comando.Connection = conn;
-                var usuario = args[0];
+                var filtro = args[0];
                 var cantidad = int.Parse(args[1]);
                 
-                if (usuario.Contains('*'))
+                if (filtro.Contains('*'))
                 {
-                    usuario = "";
+                    filtro = "";
                 }
                 else
                 {
-                    usuario = " AND " + usuario;
+                    filtro = " AND " + filtro;
                 }
-                comando.CommandText = "select top "+cantidad+" id, nombres, apellidos from tblpersonal where situacion = 1 "+usuario+" order by apellidos, nombres";
+                comando.CommandText = "select top "+cantidad+" id, nombres, apellidos from tblpersonal where situacion = 1 "+filtro+" order by apellidos, nombres";
                 Console.WriteLine(comando.CommandText);
 
                 var reader = comando.ExecuteReader();
@@ -64,12 +64,11 @@ namespace procesalincevacaciones
                 {
                     actions.Add(new Action(() =>
                     {
-                        var calc = new CalculoVacaciones(mpcodigo);
+                        new CalculoVacaciones(mpcodigo);
                     }));
                 }
 
-                int T = Math.Max(Environment.ProcessorCount, 1);
-                ParallelOptions options = new ParallelOptions { MaxDegreeOfParallelism = T };
+                ParallelOptions options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(Environment.ProcessorCount, 1) };
                 Parallel.Invoke(options, actions.ToArray());
 
                 Console.WriteLine("Procesamiento Terminado");
