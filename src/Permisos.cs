@@ -124,12 +124,12 @@ namespace procesalincevacaciones
                         if (!codtra.descuentoproporcional)
                             tiempoFinSemana = 2 * horasLaborablesDiarias;
                         else
-                            tiempoFinSemana = Convert.ToDecimal(tiempodescuentod * 8 / 22);
+                            tiempoFinSemana = tiempodescuentod * 8 / 22;
                     }
                     else
                     {
                         if (codtra.descuentoproporcional)
-                            tiempoFinSemana = Convert.ToDecimal(tiempodescuentod * 8 / 22);
+                            tiempoFinSemana = tiempodescuentod * 8 / 22;
                         else
                             if (codtra.cargafinsemana && cantDiasSabDom > 0)
                             tiempoFinSemana = cantDiasSabDom * horasLaborablesDiarias;
@@ -179,7 +179,7 @@ namespace procesalincevacaciones
             int x = 0;
             for (; fechaInicial <= fechaFinal; fechaInicial = fechaInicial.AddDays(1))
             {
-                if ((int)fechaInicial.DayOfWeek == 0 || fechaInicial.DayOfWeek == DayOfWeek.Saturday)
+                if (fechaInicial.DayOfWeek == DayOfWeek.Sunday || fechaInicial.DayOfWeek == DayOfWeek.Saturday)
                     x++;
             }
 
