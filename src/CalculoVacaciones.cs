@@ -434,16 +434,16 @@ namespace procesalincevacaciones
                         "union " +
                         "select id, fecha, tiempoatraso from tblresumen where esfalta = 1 and mpcodigo = " + mpcodigo + " and fecha>= '" + item.fechainicio.ToString("yyyy-MM-dd") + "' and fecha<= '" + item.fechafin.ToString("yyyy-MM-dd") + "'";
                     OdbcDataReader read = odbcCommand.ExecuteReader();
-                    List<Falta> atrasos = new List<Falta>();
+                    List<Falta> ausencias = new List<Falta>();
                     while (read.Read())
                     {
-                        atrasos.Add(new Falta(read));
+                        ausencias.Add(new Falta(read));
                     }
                     read.Close();
 
 
                 
-                    foreach (var jtem in atrasos)
+                    foreach (var jtem in ausencias)
                     {
                         // A day that already has an 'Atrasos' row spanning exactly that date is
                         // not also charged as an absence.
@@ -480,14 +480,14 @@ namespace procesalincevacaciones
 
                     odbcCommand.CommandText = "select id, fecha, tiempoatraso from tblresumen where esfalta = 1 and mpcodigo = " + mpcodigo + " and fecha>= '" + item.fechainicio.ToString("yyyy-MM-dd") + "' and fecha<= '" + item.fechafin.ToString("yyyy-MM-dd") + "'";
                     OdbcDataReader read = odbcCommand.ExecuteReader();
-                    var atrasos = new List<Falta>();
+                    var ausencias = new List<Falta>();
                     while (read.Read())
                     {
-                        atrasos.Add(new Falta(read));
+                        ausencias.Add(new Falta(read));
                     }
                     read.Close();
 
-                    foreach (var jtem in atrasos)
+                    foreach (var jtem in ausencias)
                     {
                         odbcCommand.CommandText = "SELECT * FROM tblvacaciones_descuentos WHERE fechainicial='" + jtem.fecha.ToString("yyyy-MM-dd") + "' and fechafinal='" + jtem.fecha.ToString("yyyy-MM-dd") + "' and tipodescuento='Atrasos' and mpcodigo=" + mpcodigo;
                         read = odbcCommand.ExecuteReader();
@@ -525,9 +525,9 @@ namespace procesalincevacaciones
                 {
                     // These rows are inserted as approved. They are therefore deleted with
                     // autorizado=1, unlike the other deduction types, and rebuilt for the range.
-                    var temp = new OdbcCommand("DELETE FROM tblvacaciones_descuentos WHERE mpcodigo=" + mpcodigo + " and fechainicial>='" + parametro.fechainicio.ToString("yyyy-MM-dd") + "' and fechainicial<='"+ parametro.fechafin.ToString("yyyy-MM-dd") + "' and tipodescuento='Adicional Individuales' and autorizado=1");
-                    temp.Connection = conn;
-                    temp.ExecuteNonQuery();
+                    var cmd = new OdbcCommand("DELETE FROM tblvacaciones_descuentos WHERE mpcodigo=" + mpcodigo + " and fechainicial>='" + parametro.fechainicio.ToString("yyyy-MM-dd") + "' and fechainicial<='"+ parametro.fechafin.ToString("yyyy-MM-dd") + "' and tipodescuento='Adicional Individuales' and autorizado=1");
+                    cmd.Connection = conn;
+                    cmd.ExecuteNonQuery();
 
                     var lista = new List<Permisos>();
                     var codigotrabajo = ListadoCodigoTrabajo.Where(x => x.fechainicio <= parametro.fechainicio && x.fechafin >= parametro.fechainicio).FirstOrDefault();
@@ -537,9 +537,9 @@ namespace procesalincevacaciones
                     if (codigotrabajo == null || !codigotrabajo.cargafinsemana || !parametro.diasadicionalesindividuales)
                         continue;
 
-                    temp.CommandText = "select id, mpcodigo, cast(fechainicial as VARCHAR) as fechainicial,cast(fechafinal as VARCHAR) as fechafinal,cast(horainicial as VARCHAR) as horainicial,cast(horafinal as VARCHAR) as horafinal, diasferiados, diasfinsemana, numdiasferiados, tiempodescuentod, tipodescuento, vcparcodigo from tblvacaciones_descuentos WHERE mpcodigo=" + mpcodigo + " and fechainicial>='" + parametro.fechainicio.ToString("yyyy-MM-dd") + "' and fechainicial<='" + parametro.fechafin.ToString("yyyy-MM-dd") + "' and (tipodescuento='Solicitud' or tipodescuento='Solicitud Inicial') and autorizado=1";
+                    cmd.CommandText = "select id, mpcodigo, cast(fechainicial as VARCHAR) as fechainicial,cast(fechafinal as VARCHAR) as fechafinal,cast(horainicial as VARCHAR) as horainicial,cast(horafinal as VARCHAR) as horafinal, diasferiados, diasfinsemana, numdiasferiados, tiempodescuentod, tipodescuento, vcparcodigo from tblvacaciones_descuentos WHERE mpcodigo=" + mpcodigo + " and fechainicial>='" + parametro.fechainicio.ToString("yyyy-MM-dd") + "' and fechainicial<='" + parametro.fechafin.ToString("yyyy-MM-dd") + "' and (tipodescuento='Solicitud' or tipodescuento='Solicitud Inicial') and autorizado=1";
 
-                    var read = temp.ExecuteReader();
+                    var read = cmd.ExecuteReader();
                     while (read.Read())
                     {
                         lista.Add(new Permisos(read));
@@ -568,8 +568,8 @@ namespace procesalincevacaciones
                             {
                                 DateTime fechafinal = jtem.fechafinal;
                                 string txtQry = "INSERT INTO tblvacaciones_descuentos (mpcodigo,fechainicial,fechafinal,tipodescuento,tiempodescuentod,vcparcodigo,is_active,autorizado) VALUES(" + mpcodigo + ",'" + fechainicial.ToString("yyyy-MM-dd") + "','" + fechafinal.ToString("yyyy-MM-dd") + "','Adicional Individuales'," + 2 * parametro.horaslaborablesdiaria + ", " + parametro.id + ",1,1)";
-                                temp.CommandText = txtQry;
-                                temp.ExecuteNonQuery();
+                                cmd.CommandText = txtQry;
+                                cmd.ExecuteNonQuery();
                                 // Days past five carry into the next block. That block is then
                                 // dated from the request that crossed the threshold.
                                 dias -= 5;
@@ -588,8 +588,8 @@ namespace procesalincevacaciones
         /// </summary>
         private void tiempoIncompleto()
         {
-            List<TiempoIncompleto> atrasos = new List<TiempoIncompleto>();
-            var codigotrabajo = "Tiempo Incompleto";
+            List<TiempoIncompleto> incompletos = new List<TiempoIncompleto>();
+            var tipodescuento = "Tiempo Incompleto";
 
             if (control_Cierre != null)
             {
@@ -600,7 +600,7 @@ namespace procesalincevacaciones
 
                 foreach (var item in parametros)
                 {
-                    odbcCommand.CommandText = "delete from tblvacaciones_descuentos where mpcodigo= " + mpcodigo + " and autorizado=0 and fechainicial>='" + item.fechainicio.ToString("yyyy-MM-dd") + "' and tipodescuento='"+codigotrabajo+"'";
+                    odbcCommand.CommandText = "delete from tblvacaciones_descuentos where mpcodigo= " + mpcodigo + " and autorizado=0 and fechainicial>='" + item.fechainicio.ToString("yyyy-MM-dd") + "' and tipodescuento='"+tipodescuento+"'";
                     odbcCommand.ExecuteNonQuery();
                     if (!item.cargatiempoincompleto)
                         continue;
@@ -611,7 +611,7 @@ namespace procesalincevacaciones
                     OdbcDataReader read = odbcCommand.ExecuteReader();
                     while (read.Read())
                     {
-                        atrasos.Add(new TiempoIncompleto(read));
+                        incompletos.Add(new TiempoIncompleto(read));
                     }
                     read.Close();
 
@@ -627,7 +627,7 @@ namespace procesalincevacaciones
                             case "Semestral": maximoFecha = fechaActual.AddMonths(6).AddDays(-1); break;
                             default: maximoFecha = fechaActual; break;
                         }
-                        var temp = atrasos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
+                        var temp = incompletos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
 
                         decimal tiempodescuento = 0;
                         // A window is charged when the summed horasfalta reaches
@@ -635,7 +635,7 @@ namespace procesalincevacaciones
                         // by 00:45, 00:30 and 01:00 give 2.25 hours.
                         if (temp.Count > 0 && temp.Sum(x=>x.horasfalta.TotalSeconds) >= item.tiempominimoincompleto.TotalSeconds)
                         {
-                            odbcCommand.CommandText = "SELECT * FROM tblvacaciones_descuentos WHERE fechainicial<='" + temp.FirstOrDefault().fecha.ToString() + "' and fechafinal>='" + temp.FirstOrDefault().fecha.ToString() + "' and tipodescuento='"+codigotrabajo+"' and mpcodigo=" + mpcodigo;
+                            odbcCommand.CommandText = "SELECT * FROM tblvacaciones_descuentos WHERE fechainicial<='" + temp.FirstOrDefault().fecha.ToString() + "' and fechafinal>='" + temp.FirstOrDefault().fecha.ToString() + "' and tipodescuento='"+tipodescuento+"' and mpcodigo=" + mpcodigo;
                             read = odbcCommand.ExecuteReader();
                             if (read.HasRows)
                             {
@@ -658,7 +658,7 @@ namespace procesalincevacaciones
                             {
                                 tiempodescuento = ((decimal)item.tiempoincompleto.TotalSeconds) / 3600;
                             }
-                            string txtQry = "INSERT INTO tblvacaciones_descuentos (mpcodigo,fechainicial,fechafinal,tipodescuento,tiempodescuentod,vcparcodigo,is_active) VALUES(" + mpcodigo + ",'" + fechaActual.ToString("yyyy-MM-dd") + "','" + maximoFecha.ToString("yyyy-MM-dd") + "','" + codigotrabajo + "'," + tiempodescuento + ", " + item.id + ",1)";
+                            string txtQry = "INSERT INTO tblvacaciones_descuentos (mpcodigo,fechainicial,fechafinal,tipodescuento,tiempodescuentod,vcparcodigo,is_active) VALUES(" + mpcodigo + ",'" + fechaActual.ToString("yyyy-MM-dd") + "','" + maximoFecha.ToString("yyyy-MM-dd") + "','" + tipodescuento + "'," + tiempodescuento + ", " + item.id + ",1)";
                             odbcCommand.CommandText = txtQry;
                             odbcCommand.ExecuteNonQuery();
                         }
@@ -670,7 +670,7 @@ namespace procesalincevacaciones
             }
             else
             {
-                odbcCommand.CommandText = "delete from tblvacaciones_descuentos where mpcodigo= " + mpcodigo + " and tipodescuento='"+codigotrabajo+"' and autorizado=0 ";
+                odbcCommand.CommandText = "delete from tblvacaciones_descuentos where mpcodigo= " + mpcodigo + " and tipodescuento='"+tipodescuento+"' and autorizado=0 ";
                 odbcCommand.ExecuteNonQuery();
                 var parametros = ListadoParametros.Where(x =>
                             x.fechainicio <= fechaingreso ||
@@ -685,10 +685,10 @@ namespace procesalincevacaciones
                     // are also read. They add nothing to the sum.
                     odbcCommand.CommandText = "select id, fecha, horasfalta from tblresumen where tienenovedad=1 and mpcodigo = " + mpcodigo + " and fecha>= '" + fechaingreso.ToString("yyyy-MM-dd") + "' and fecha>= '" + item.fechainicio.ToString("yyyy-MM-dd") + "' and fecha<= '" + item.fechafin.ToString("yyyy-MM-dd") + "' and horasfalta>= '00:00:00'";
                     OdbcDataReader read = odbcCommand.ExecuteReader();
-                    atrasos = new List<TiempoIncompleto>();
+                    incompletos = new List<TiempoIncompleto>();
                     while (read.Read())
                     {
-                        atrasos.Add(new TiempoIncompleto(read));
+                        incompletos.Add(new TiempoIncompleto(read));
                     }
                     read.Close();
 
@@ -704,7 +704,7 @@ namespace procesalincevacaciones
                             case "Semestral": maximoFecha = fechaActual.AddMonths(6).AddDays(-1); break;
                             default: maximoFecha = fechaActual; break;
                         }
-                        var temp = atrasos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
+                        var temp = incompletos.Where(x => x.fecha >= fechaActual && x.fecha <= maximoFecha).ToList();
 
                         decimal tiempodescuento = 0;
                         if (temp.Count > 0 && temp.Sum(x => x.horasfalta.TotalSeconds) >= item.tiempominimoincompleto.TotalSeconds)
@@ -720,7 +720,7 @@ namespace procesalincevacaciones
                             {
                                 tiempodescuento = ((decimal)item.tiempoincompleto.TotalSeconds) / 3600;
                             }
-                            string txtQry = "INSERT INTO tblvacaciones_descuentos (mpcodigo,fechainicial,fechafinal,tipodescuento,tiempodescuentod,vcparcodigo,is_active) VALUES(" + mpcodigo + ",'" + fechaActual.ToString("yyyy-MM-dd") + "','" + maximoFecha.ToString("yyyy-MM-dd") + "','" + codigotrabajo + "'," + tiempodescuento + ", " + item.id + ",1)";
+                            string txtQry = "INSERT INTO tblvacaciones_descuentos (mpcodigo,fechainicial,fechafinal,tipodescuento,tiempodescuentod,vcparcodigo,is_active) VALUES(" + mpcodigo + ",'" + fechaActual.ToString("yyyy-MM-dd") + "','" + maximoFecha.ToString("yyyy-MM-dd") + "','" + tipodescuento + "'," + tiempodescuento + ", " + item.id + ",1)";
                             odbcCommand.CommandText = txtQry;
                             odbcCommand.ExecuteNonQuery();
                         }
@@ -1044,9 +1044,9 @@ namespace procesalincevacaciones
             {
                 if (codigotrabajo.periodocaducavacaciones == 0)
                 {
-                    var a1 = ubicapermiso(permiso, codigotrabajo.fechainicio.AddDays(-1), codigotrabajo.fechainicio.AddDays(-1));
-                    if (a1 != null)
-                        res.AddRange(a1);
+                    var anteriores = ubicapermiso(permiso, codigotrabajo.fechainicio.AddDays(-1), codigotrabajo.fechainicio.AddDays(-1));
+                    if (anteriores != null)
+                        res.AddRange(anteriores);
                     res.AddRange(ListadoPeriodos.Where(x => x.fechainicio <= fechainicial && x.fechainicio >= codigotrabajo.fechainicio).ToList());
                 }
                 else
