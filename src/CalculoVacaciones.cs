@@ -321,7 +321,7 @@ namespace procesalincevacaciones
                             // A zero tiempoatrasos means the actual lateness is charged. For
                             // example, 10+20+30 minutes gives 1.0 hour. Any other value is a fixed
                             // charge per window, however many arrivals it holds.
-                            if (item.tiempoatrasos == TimeSpan.Parse("00:00:00"))
+                            if (item.tiempoatrasos == TimeSpan.Zero)
                             {
                                 temp.ForEach(x =>
                                 {
@@ -387,7 +387,7 @@ namespace procesalincevacaciones
                         decimal tiempodescuento = 0;
                         if (temp.Count > 0 && temp.Count >= item.numeroatrasos)
                         {
-                            if (item.tiempoatrasos == TimeSpan.Parse("00:00:00"))
+                            if (item.tiempoatrasos == TimeSpan.Zero)
                             {
                                 temp.ForEach(x =>
                                 {
@@ -647,7 +647,7 @@ namespace procesalincevacaciones
 
                             // A zero tiempoincompleto charges the actual missing hours. Any other
                             // value is a fixed charge per window.
-                            if (item.tiempoincompleto == TimeSpan.Parse("00:00:00"))
+                            if (item.tiempoincompleto == TimeSpan.Zero)
                             {
                                 temp.ForEach(x =>
                                 {
@@ -709,7 +709,7 @@ namespace procesalincevacaciones
                         decimal tiempodescuento = 0;
                         if (temp.Count > 0 && temp.Sum(x => x.horasfalta.TotalSeconds) >= item.tiempominimoincompleto.TotalSeconds)
                         {
-                            if (item.tiempoincompleto == TimeSpan.Parse("00:00:00"))
+                            if (item.tiempoincompleto == TimeSpan.Zero)
                             {
                                 temp.ForEach(x =>
                                 {
